@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Runtime.CompilerServices;
 
-partial class Module
+public partial class Module
 {
     private const int STATUS_NO_MEMORY = unchecked((int)0xC0000017);
     private const int E_OUTOFMEMORY = unchecked((int)0x8007000E);
@@ -193,7 +193,7 @@ partial class Module
 
     public static unsafe ATL.ah* CStringCopyConstruct(ATL.ah* target, ATL.ah* strSrc)
     {
-        ou((ATL.aw*)target, (ATL.aw*)strSrc);
+        StringCopyConstruct((ATL.aw*)target, (ATL.aw*)strSrc);
         return target;
     }
 
@@ -212,7 +212,7 @@ partial class Module
 
     public static void AtlThrowOutOfMemory()
     {
-        oc(E_OUTOFMEMORY);
+        Marshal.ThrowExceptionForHR(E_OUTOFMEMORY);
     }
 
     // Class methods
@@ -277,6 +277,44 @@ partial class Module
         }
     }
 
+    private static unsafe void pc(ATL.aw* thisRef, int nLength)
+    {
+        ATL.CStringData* pOldData = (ATL.CStringData*)(thisRef->pszData - 16);
+        int nOldLength = pOldData->nDataLength;
+        // The fork is a new block of its own: the 16-byte header, then nLength characters and
+        // the terminator.
+        ATL.CStringData* pNewData = (ATL.CStringData*)malloc((uint)(16 + nLength + 1));
+        if (pNewData == null)
+            AtlThrowOutOfMemory();
+
+        pNewData->pStringMgr = pOldData->pStringMgr;
+        pNewData->nDataLength = nOldLength;
+        pNewData->nAllocLength = nLength;
+        pNewData->nRefs = 1;
+        // nLength is never below the data length here, so the characters and their terminator
+        // fit.
+        memmove((sbyte*)pNewData + 16, thisRef->pszData, (uint)(nOldLength + 1));
+
+        // The old block loses this string's reference and is freed when no other string holds
+        // it.
+        if (InterlockedDecrement(&pOldData->nRefs) <= 0)
+            free(pOldData);
+
+        thisRef->pszData = (sbyte*)pNewData + 16;
+    }
+
+    private static unsafe void pd(ATL.aw* thisRef, int nLength)
+    {
+        // Only a sole owner comes here, so the block may move: pszData is repointed after the
+        // realloc.
+        ATL.CStringData* pData = (ATL.CStringData*)realloc(thisRef->pszData - 16, (uint)(16 + nLength + 1));
+        if (pData == null)
+            AtlThrowOutOfMemory();
+
+        pData->nAllocLength = nLength;
+        thisRef->pszData = (sbyte*)pData + 16;
+    }
+
     [DllImport("MSVCR100.DLL", CallingConvention = CallingConvention.StdCall, EntryPoint = "_CxxThrowException", ExactSpelling = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -291,6 +329,13 @@ partial class Module
         ATL.CStringData* iRef = (ATL.CStringData*)(strSrc->pszData - 16);
         target->pszData = (sbyte*)ow(iRef) + 16;
         return target;
+    }
+
+    private static unsafe ATL.CStringData* ow(ATL.CStringData* pData)
+    {
+        // The copy shares the block, which counts one more reference.
+        InterlockedIncrement(&pData->nRefs);
+        return pData;
     }
 
     [DllImport("MSVCR100.DLL", CallingConvention = CallingConvention.Cdecl, EntryPoint = "??3@YAXPAX@Z", ExactSpelling = true)]
@@ -876,7 +921,7 @@ partial class Module
 
     public static unsafe void ND_Uninit(void* pStruct)
     {
-        pk(nh, pStruct);
+        free(pStruct);
     }
 
     public static unsafe int ND_Close(void* pStruct)
