@@ -956,15 +956,14 @@ public partial class Module
                 SSL_shutdown((ssl_st*)ssl);
                 SSL_free((ssl_st*)*(uint*)(data + 12));
                 *(uint*)(data + 12) = 0;
+            }
 
-                // The context at offset 16 is freed only inside this branch, so it is released
-                // only when an SSL object was also present.
-                uint ctx = *(uint*)(data + 16);
-                if (ctx != 0)
-                {
-                    SSL_CTX_free((ssl_ctx_st*)ctx);
-                    *(uint*)(data + 16) = 0;
-                }
+            // The context at offset 16 is freed whether or not an SSL object was present.
+            uint ctx = *(uint*)(data + 16);
+            if (ctx != 0)
+            {
+                SSL_CTX_free((ssl_ctx_st*)ctx);
+                *(uint*)(data + 16) = 0;
             }
         }
 

@@ -249,7 +249,12 @@ public unsafe class ModuleTests
         Assert.Equal(0u, *(uint*)(nd + 12));
         Assert.Equal(0u, *(uint*)(nd + 16));
         Assert.Equal(new[] { 1, 1 }, freed);
+
+        // A context whose SSL object was never made is freed as well.
+        *(uint*)(nd + 16) = (uint)Module.SSL_CTX_new(TLS_client_method());
         Assert.Equal(0, Module.ND_Close(nd));
+        Assert.Equal(0u, *(uint*)(nd + 16));
+        Assert.Equal(new[] { 1, 2 }, freed);
         Module.ND_Uninit(nd);
     }
 
