@@ -191,15 +191,15 @@ public partial class Module
 
     // Operators
 
-    public static unsafe ATL.ah* CStringCopyConstruct(ATL.ah* target, ATL.ah* strSrc)
+    public static unsafe ATL.CStringT* CStringCopyConstruct(ATL.CStringT* target, ATL.CStringT* strSrc)
     {
-        StringCopyConstruct((ATL.aw*)target, (ATL.aw*)strSrc);
+        StringCopyConstruct((ATL.CSimpleStringT*)target, (ATL.CSimpleStringT*)strSrc);
         return target;
     }
 
     // Casting operators
 
-    public static unsafe sbyte* StringGetData(ATL.aw* thisRef)
+    public static unsafe sbyte* StringGetData(ATL.CSimpleStringT* thisRef)
     {
         return thisRef->pszData;
     }
@@ -217,7 +217,7 @@ public partial class Module
 
     // Class methods
 
-    public static unsafe sbyte* StringGetBuffer(ATL.aw* thisRef, int nLength)
+    public static unsafe sbyte* StringGetBuffer(ATL.CSimpleStringT* thisRef, int nLength)
     {
         // The CStringData header is read 16 bytes before the character pointer, so pszData must
         // point into a block laid out that way, never at a bare char array.
@@ -233,7 +233,7 @@ public partial class Module
         return thisRef->pszData;
     }
 
-    public static unsafe void StringPrepareWrite2(ATL.aw* thisRef, int nLength)
+    public static unsafe void StringPrepareWrite2(ATL.CSimpleStringT* thisRef, int nLength)
     {
         int newLength;
         ATL.CStringData* pData = (ATL.CStringData*)(thisRef->pszData - 16);
@@ -277,7 +277,7 @@ public partial class Module
         }
     }
 
-    private static unsafe void pc(ATL.aw* thisRef, int nLength)
+    private static unsafe void pc(ATL.CSimpleStringT* thisRef, int nLength)
     {
         ATL.CStringData* pOldData = (ATL.CStringData*)(thisRef->pszData - 16);
         int nOldLength = pOldData->nDataLength;
@@ -303,7 +303,7 @@ public partial class Module
         thisRef->pszData = (sbyte*)pNewData + 16;
     }
 
-    private static unsafe void pd(ATL.aw* thisRef, int nLength)
+    private static unsafe void pd(ATL.CSimpleStringT* thisRef, int nLength)
     {
         // Only a sole owner comes here, so the block may move: pszData is repointed after the
         // realloc.
@@ -322,7 +322,7 @@ public partial class Module
     unsafe void _CxxThrowException(void* param1, _s__ThrowInfo* param2);
 
     [SpecialName]
-    public static unsafe ATL.aw* StringCopyConstruct(ATL.aw* target, ATL.aw* strSrc)
+    public static unsafe ATL.CSimpleStringT* StringCopyConstruct(ATL.CSimpleStringT* target, ATL.CSimpleStringT* strSrc)
     {
         // The target gets no copy of the characters. It points 16 bytes past the header pointer
         // returned by ow, keeping the same header-before-data layout as the source.

@@ -6,18 +6,18 @@ using System.Runtime.InteropServices;
 namespace ATL
 {
     /// <summary>
-    /// A CString: its one field points at the characters, 16 bytes past the CStringData header.
+    /// A string: its one field points at the characters, 16 bytes past the CStringData header.
     /// </summary>
-    public unsafe struct aw
+    public unsafe struct CSimpleStringT
     {
         public sbyte* pszData;
     }
 
     /// <summary>
-    /// The CString that CStringCopyConstruct casts to aw, of the same size.
+    /// The string that CStringCopyConstruct casts to CSimpleStringT, of the same size.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    public struct ah
+    public struct CStringT
     {
     }
 

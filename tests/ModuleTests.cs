@@ -26,7 +26,7 @@ public unsafe class ModuleTests
 
     // A string block as the module lays it out: a 16-byte CStringData header from the module's
     // malloc, then the characters and their terminator.
-    static ATL.aw NewString(string text, int nAllocLength, int nRefs)
+    static ATL.CSimpleStringT NewString(string text, int nAllocLength, int nRefs)
     {
         byte[] bytes = Encoding.ASCII.GetBytes(text);
         var pData = (ATL.CStringData*)Module.malloc((uint)(16 + nAllocLength + 1));
@@ -37,24 +37,24 @@ public unsafe class ModuleTests
         sbyte* chars = (sbyte*)pData + 16;
         Marshal.Copy(bytes, 0, (IntPtr)chars, bytes.Length);
         chars[bytes.Length] = 0;
-        return new ATL.aw { pszData = chars };
+        return new ATL.CSimpleStringT { pszData = chars };
     }
 
-    static ATL.CStringData* Header(ATL.aw s) => (ATL.CStringData*)(s.pszData - 16);
+    static ATL.CStringData* Header(ATL.CSimpleStringT s) => (ATL.CStringData*)(s.pszData - 16);
 
     static string Text(sbyte* s) => new string(s);
 
     [Fact]
     public void StringCopiesShareTheBlockAndCountOneMoreReferenceEach()
     {
-        ATL.aw source = NewString("shared", 6, 1);
-        ATL.aw copy, copy2;
+        ATL.CSimpleStringT source = NewString("shared", 6, 1);
+        ATL.CSimpleStringT copy, copy2;
 
         Assert.True(&copy == Module.StringCopyConstruct(&copy, &source));
         Assert.True(source.pszData == copy.pszData);
         Assert.Equal(2, Header(source)->nRefs);
 
-        Module.CStringCopyConstruct((ATL.ah*)&copy2, (ATL.ah*)&source);
+        Module.CStringCopyConstruct((ATL.CStringT*)&copy2, (ATL.CStringT*)&source);
         Assert.True(source.pszData == copy2.pszData);
         Assert.Equal(3, Header(source)->nRefs);
     }
@@ -62,7 +62,7 @@ public unsafe class ModuleTests
     [Fact]
     public void GetBufferOnASoleOwnerWithRoomChangesNothing()
     {
-        ATL.aw s = NewString("hello", 64, 1);
+        ATL.CSimpleStringT s = NewString("hello", 64, 1);
         sbyte* before = s.pszData;
 
         Assert.True(before == Module.StringGetBuffer(&s, 20));
@@ -74,8 +74,8 @@ public unsafe class ModuleTests
     [Fact]
     public void GetBufferOnASharedBlockForksIt()
     {
-        ATL.aw source = NewString("hello", 5, 1);
-        ATL.aw copy;
+        ATL.CSimpleStringT source = NewString("hello", 5, 1);
+        ATL.CSimpleStringT copy;
         Module.StringCopyConstruct(&copy, &source);
 
         sbyte* buffer = Module.StringGetBuffer(&copy, 10);
@@ -93,8 +93,8 @@ public unsafe class ModuleTests
     [Fact]
     public void ARequestBelowTheDataLengthKeepsTheDataLength()
     {
-        ATL.aw source = NewString("hello", 5, 1);
-        ATL.aw copy;
+        ATL.CSimpleStringT source = NewString("hello", 5, 1);
+        ATL.CSimpleStringT copy;
         Module.StringCopyConstruct(&copy, &source);
 
         Module.StringPrepareWrite2(&copy, 2);
@@ -109,7 +109,7 @@ public unsafe class ModuleTests
     [InlineData(2000, 2100, 3024)]
     public void GetBufferGrowsASoleOwnerThatIsTooShort(int nAllocLength, int nLength, int expected)
     {
-        ATL.aw s = NewString("grow me", nAllocLength, 1);
+        ATL.CSimpleStringT s = NewString("grow me", nAllocLength, 1);
 
         sbyte* buffer = Module.StringGetBuffer(&s, nLength);
 
