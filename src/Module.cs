@@ -245,11 +245,11 @@ public partial class Module
             nLength = iLength;
         }
 
-        // Shared data (more than one reference) always goes through pc with the adjusted length;
-        // only a sole owner is grown in place below.
+        // Shared data (more than one reference) always goes through StringFork with the adjusted
+        // length; only a sole owner is grown in place below.
         if (pData->nRefs > 1)
         {
-            pc(thisRef, nLength);
+            StringFork(thisRef, nLength);
         }
         else
         {
@@ -272,12 +272,12 @@ public partial class Module
                 if (newLength < nLength)
                     newLength = nLength;
 
-                pd(thisRef, newLength);
+                StringReallocate(thisRef, newLength);
             }
         }
     }
 
-    private static unsafe void pc(ATL.CSimpleStringT* thisRef, int nLength)
+    private static unsafe void StringFork(ATL.CSimpleStringT* thisRef, int nLength)
     {
         ATL.CStringData* pOldData = (ATL.CStringData*)(thisRef->pszData - 16);
         int nOldLength = pOldData->nDataLength;
@@ -303,7 +303,7 @@ public partial class Module
         thisRef->pszData = (sbyte*)pNewData + 16;
     }
 
-    private static unsafe void pd(ATL.CSimpleStringT* thisRef, int nLength)
+    private static unsafe void StringReallocate(ATL.CSimpleStringT* thisRef, int nLength)
     {
         // Only a sole owner comes here, so the block may move: pszData is repointed after the
         // realloc.
@@ -325,13 +325,13 @@ public partial class Module
     public static unsafe ATL.CSimpleStringT* StringCopyConstruct(ATL.CSimpleStringT* target, ATL.CSimpleStringT* strSrc)
     {
         // The target gets no copy of the characters. It points 16 bytes past the header pointer
-        // returned by ow, keeping the same header-before-data layout as the source.
-        ATL.CStringData* iRef = (ATL.CStringData*)(strSrc->pszData - 16);
-        target->pszData = (sbyte*)ow(iRef) + 16;
+        // returned by StringCloneData, keeping the same header-before-data layout as the source.
+        ATL.CStringData* pSrcData = (ATL.CStringData*)(strSrc->pszData - 16);
+        target->pszData = (sbyte*)StringCloneData(pSrcData) + 16;
         return target;
     }
 
-    private static unsafe ATL.CStringData* ow(ATL.CStringData* pData)
+    private static unsafe ATL.CStringData* StringCloneData(ATL.CStringData* pData)
     {
         // The copy shares the block, which counts one more reference.
         InterlockedIncrement(&pData->nRefs);
