@@ -319,7 +319,7 @@ public partial class Module
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern
-    unsafe void _CxxThrowException(void* param1, _s__ThrowInfo* param2);
+    unsafe void _CxxThrowException(void* pExceptionObject, _s__ThrowInfo* pThrowInfo);
 
     [SpecialName]
     public static unsafe ATL.CSimpleStringT* StringCopyConstruct(ATL.CSimpleStringT* target, ATL.CSimpleStringT* strSrc)
