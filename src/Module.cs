@@ -360,7 +360,7 @@ public partial class Module
         {
             // The exception code can only be read inside the handler. STATUS_NO_MEMORY maps to
             // E_OUTOFMEMORY and every other code to E_FAIL, while success leaves hr at 0.
-            hr = System.Runtime.InteropServices.Marshal.GetExceptionCode() == STATUS_NO_MEMORY ? E_OUTOFMEMORY : E_FAIL;
+            hr = Marshal.GetExceptionCode() == STATUS_NO_MEMORY ? E_OUTOFMEMORY : E_FAIL;
         }
 
         return hr;
@@ -936,7 +936,7 @@ public partial class Module
         {
             // A how value of 1 shuts down only the sending direction before the handle is closed.
             shutdown(sock, 1);
-            closesocket(*(uint*)(data + 448));
+            closesocket(sock);
         }
 
         *(uint*)(data + 448) = 0;
@@ -954,7 +954,7 @@ public partial class Module
             if (ssl != 0)
             {
                 SSL_shutdown((ssl_st*)ssl);
-                SSL_free((ssl_st*)*(uint*)(data + 12));
+                SSL_free((ssl_st*)ssl);
                 *(uint*)(data + 12) = 0;
             }
 
