@@ -1,5 +1,5 @@
-/* Stand-in, not the Windows API: the few kernel32 and Ws2_32 calls that the jobs of
- * src/Module.cs make and Linux has no library for, built by setup.sh into libwinapi.so for a
+/* Stand-in, not the Windows API: the few kernel32 and Ws2_32 calls that
+ * src/Module.cs makes and Linux has no library for, built by setup.sh into libwinapi.so for a
  * 32-bit process. The other Winsock names (socket, shutdown, inet_addr, htons, ...) resolve to
  * glibc through this library's own link to the C library. */
 #include <pthread.h>

@@ -120,7 +120,7 @@ public unsafe class ModuleTests
     }
 
     [Fact]
-    public void AtlRules()
+    public void AtlConversionCodePageIsThreeAndOutOfMemoryThrows()
     {
         Assert.Equal(3u, Module.AtlGetConversionACP());
         Assert.Throws<OutOfMemoryException>(() => Module.AtlThrowOutOfMemory());
